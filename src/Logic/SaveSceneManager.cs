@@ -132,7 +132,7 @@ namespace ElleLia.VF.Save.Logic
 
                     _notificationSceneManager.Print(new DefaultNotification(_autosavingNotification.GetLocalizedString(), _autosavingIcon));
 
-                    _saveProjectManager.AutoSaveGame(OnSuccess: () =>
+                    _saveProjectManager.AutoSaveGame(p_callback: () =>
                     {
                         _inputSceneManager.EnableInput();
                         _timeProjectManager.SetTimeMode(timeMode);
