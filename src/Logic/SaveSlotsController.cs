@@ -79,6 +79,7 @@ namespace ElleLia.VF.Save.Logic
 			_saveSlotsSaveController.RemoveFileInstance(p_slot.Filename);
 
 			_saveSlots.Remove(p_slot);
+			_autoSaveSlots.Remove(p_slot);
 
 			OnSlotsUpdated?.Invoke();
 		}
@@ -119,6 +120,7 @@ namespace ElleLia.VF.Save.Logic
 				newSaveSlot.IsAutoSave = true;
 				newSaveSlot.IsLoaded = true;
 				newSaveSlot.IsDummyFile = true;
+				_autoSaveSlots.Add(newSaveSlot);
 
 				return newSaveSlot;
 			}
@@ -282,10 +284,9 @@ namespace ElleLia.VF.Save.Logic
 			slot.SettlersCount = p_register.GetValue<int>(4);
 			slot.IsAutoSave = p_register.GetValue<bool>(5);
 
-			if (slot.IsAutoSave)
+			// A slot loaded more than once (an upgraded file is read again) is listed once.
+			if (slot.IsAutoSave && !_autoSaveSlots.Contains(slot))
 			{
-				// If the same slot is loaded more than once, it is added to the auto-save list
-				// again.
 				_autoSaveSlots.Add(slot);
 			}
 
