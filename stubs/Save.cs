@@ -330,7 +330,12 @@ namespace ElleLia.Core.Save.Logic
         /// <summary>The instances on disk, found by the last rescan, and those reserved.</summary>
         public List<string> FileInstanceNames => _onDisk.Union(_reserved).ToList();
 
-        public void RescanForFileInstances() => _onDisk = _definition.FileNames().ToList();
+        /// <summary>A reserved name stays until its file is found on disk.</summary>
+        public void RescanForFileInstances()
+        {
+            _onDisk = _definition.FileNames().ToList();
+            _reserved.ExceptWith(_onDisk);
+        }
 
         /// <summary>Reserves a name for a file that is not written yet.</summary>
         public void CreateFileInstance(string p_name) => _reserved.Add(p_name);
@@ -339,7 +344,7 @@ namespace ElleLia.Core.Save.Logic
         {
             _reserved.Remove(p_name);
             _onDisk.Remove(p_name);
-            File.Delete(_definition.PathOf(p_name));
+            if (File.Exists(_definition.PathOf(p_name))) File.Delete(_definition.PathOf(p_name));
         }
 
         public string GetUniqueFileName(string p_name)
