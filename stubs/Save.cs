@@ -235,7 +235,6 @@ namespace ElleLia.Core.Save.Logic
         /// <summary>Runs the save callbacks of the runtime registers, depth first.</summary>
         public void SaveRuntime(string p_filename)
         {
-            SaveFileFilename = p_filename;
             foreach (var register in _runtime.ToList())
             {
                 register.SaveFileFilename = p_filename;
@@ -469,7 +468,6 @@ namespace ElleLia.Core.Save.Logic
                 {
                     var version = (int)Read(p_name)["version"];
                     status = version == _definition.Version ? SaveFileStatus.Good
-                        : version > _definition.Version ? SaveFileStatus.Error
                         : version >= _definition.OldestUpgradableVersion ? SaveFileStatus.Upgradable
                         : SaveFileStatus.Obsolete;
                 }
