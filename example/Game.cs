@@ -96,8 +96,7 @@ namespace SaveExample
         /// <summary>Unloads the current scene, if any, and builds the gameplay scene afresh.</summary>
         public void BuildScene()
         {
-            Scene?.Dispose();
-            Object.Destroy(_sceneDatabase);
+            UnloadScene();
 
             Scene = new SceneContainer(Project);
             Guids = new GuidSceneManager(Scene);
@@ -125,6 +124,12 @@ namespace SaveExample
             Scene.Initialize();
 
             placed.ForEach(x => x.GetComponent<ObjectInstaller>().Install(Scene));
+        }
+
+        private void UnloadScene()
+        {
+            Scene?.Dispose();
+            Object.Destroy(_sceneDatabase);
         }
 
         private void Install(string p_installer, DiContainer p_container)
@@ -205,8 +210,7 @@ namespace SaveExample
 
         public void Dispose()
         {
-            Scene.Dispose();
-            Object.Destroy(_sceneDatabase);
+            UnloadScene();
             Object.Destroy(Prefab);
             Project.Dispose();
             Application.quitting -= QuitHandler;
