@@ -122,8 +122,7 @@ namespace ElleLia.VF.Save.Logic
                     _autoSaveTimer = _autoSaveTime;
 
                     // Input stays off and time runs normally for the whole save; both are restored
-                    // only in the success callback, so a failed autosave leaves input disabled and
-                    // the time mode changed.
+                    // when the save succeeds or fails.
                     _inputSceneManager.DisableInput();
                     // Captured before switching to Run so the callback can put back whatever mode
                     // the player was in.
@@ -132,11 +131,15 @@ namespace ElleLia.VF.Save.Logic
 
                     _notificationSceneManager.Print(new DefaultNotification(_autosavingNotification.GetLocalizedString(), _autosavingIcon));
 
-                    _saveProjectManager.AutoSaveGame(p_callback: () =>
+                    void Restore()
                     {
+                        _saveProjectManager.OnFailedGameplaySave -= Restore;
                         _inputSceneManager.EnableInput();
                         _timeProjectManager.SetTimeMode(timeMode);
-                    });
+                    }
+
+                    _saveProjectManager.OnFailedGameplaySave += Restore;
+                    _saveProjectManager.AutoSaveGame(p_callback: Restore);
                 }
             }
         }
@@ -387,7 +390,7 @@ namespace ElleLia.VF.Save.Logic
 
         /// <summary>
         /// Runs after gameplay loading finishes and releases every rigidbody held kinematic during
-        /// spawning. The list is not cleared, so later loads release these bodies again.
+        /// spawning. The list is then cleared, so later loads leave these bodies alone.
         /// </summary>
         private void SetPhysicsObjectScale()
         {
@@ -395,6 +398,8 @@ namespace ElleLia.VF.Save.Logic
             {
                 _physicObject[i].isKinematic = false;
             }
+
+            _physicObject.Clear();
         }
     }
 }

@@ -41,6 +41,12 @@ namespace Save.Tests
             Game.SceneSave.SetAutosaveTime(0);
             Game.Pass(10);
             Assert.Single(Save.GetSaveSlots());
+
+            Game.SceneSave.SubscribeRegister((SaveContainerElementRefSO)Game.Assets["QuestsRef"], _ => throw new IOException(), _ => { });
+            Game.SceneSave.SetAutosaveTime(1);
+            Game.Pass(1.5f);
+            Assert.True(Game.RunUntil(() => Game.Input.InputEnabled));
+            Assert.Equal(TimeMode.Pause, Game.Time.CurrentTimeMode);
         }
 
         [Fact]
@@ -74,6 +80,12 @@ namespace Save.Tests
             Assert.Same(loaded, Game.Guids.Objects[barrelGuid]);
             Assert.True(pausedDuringLoad && heldDuringLoad);
             Assert.False(Game.Project.TickPaused || loaded.GameObject.GetComponent<Rigidbody>().isKinematic);
+
+            loaded.GameObject.GetComponent<Rigidbody>().isKinematic = true;
+            Assert.True(Save.SelectSlotToLoadGame(Slot("Full")));
+            Save.LoadGameSelectedSlot();
+            Assert.True(Game.RunUntil(() => !Save.IsLoadingGame));
+            Assert.True(loaded.GameObject.GetComponent<Rigidbody>().isKinematic);
         }
 
         [Fact]
