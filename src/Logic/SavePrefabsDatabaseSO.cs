@@ -51,11 +51,15 @@ namespace ElleLia.VF.Save.Logic
         public void RegisterObject(GameObject p_gameObject, string p_guid)
 
         {
-            _guidPrefabMap[p_guid] = p_gameObject;
-
             var _elementInSet = _elements.FirstOrDefault(x => x.Prefab == p_gameObject);
 
-            if (_elementInSet != null) _elements.Remove(_elementInSet);
+            if (_elementInSet != null)
+            {
+                _elements.Remove(_elementInSet);
+                _guidPrefabMap.Remove(_elementInSet.GUID);
+            }
+
+            _guidPrefabMap[p_guid] = p_gameObject;
             
             _elements.Add(new Element() { Prefab = p_gameObject, GUID = p_guid });
         }

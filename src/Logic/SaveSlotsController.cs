@@ -233,12 +233,12 @@ namespace ElleLia.VF.Save.Logic
 					break;
 				case SaveFileStatus.Upgradable:
 					// The file is upgraded and then reloaded. IsVerifying stays true until the
-					// reload finishes, and it is never cleared if the load fails.
+					// reload finishes or fails.
 					_saveSlotsSaveController.UpgradeFileInstance(p_filename, () =>
 					{
 						_saveSlotsSaveController.LoadFileInstance(p_filename, new SaveController.CallbackArgs()
 						{
-							FailedCallback = () => { slot.Damaged = true; },
+							FailedCallback = () => { slot.Damaged = true; slot.IsVerifying = false; OnSlotsUpdated?.Invoke(); },
 							FinishCallback = () => slot.IsVerifying = false
 						});
 					});
