@@ -233,12 +233,12 @@ namespace ElleLia.VF.Save.Logic
 					break;
 				case SaveFileStatus.Upgradable:
 					// The file is upgraded and then reloaded. IsVerifying stays true until the
-					// reload finishes or fails.
+					// reload finishes; a failed reload marks the file as in error.
 					_saveSlotsSaveController.UpgradeFileInstance(p_filename, () =>
 					{
 						_saveSlotsSaveController.LoadFileInstance(p_filename, new SaveController.CallbackArgs()
 						{
-							FailedCallback = () => { slot.Damaged = true; slot.IsVerifying = false; OnSlotsUpdated?.Invoke(); },
+							FailedCallback = () => SaveSlotStatusHandler(p_filename, SaveFileStatus.Error),
 							FinishCallback = () => slot.IsVerifying = false
 						});
 					});
