@@ -37,7 +37,7 @@ namespace ElleLia.VF.Save.Logic
             _registeredCallbacks;
 
         private readonly HashSet<string> _destroyedObjects;
-        private readonly List<Rigidbody> _physicObject = new List<Rigidbody>();
+        private readonly List<Rigidbody> _heldBodies = new List<Rigidbody>();
 
         private readonly SaveSceneObjectsDatabase _saveSceneObjectsDatabase;
         private IGuidSceneManager _guidSceneManager;
@@ -83,7 +83,7 @@ namespace ElleLia.VF.Save.Logic
             // Quests run their post-load step on the same event that releases the held physics
             // objects.
             _saveProjectManager.OnPostGameplayLoad += questsManager.AfterLoadCallback;
-            _saveProjectManager.OnPostGameplayLoad += SetPhysicsObjectScale;
+            _saveProjectManager.OnPostGameplayLoad += ReleaseHeldBodies;
         }
 
         public void DisposeElement()
@@ -98,7 +98,7 @@ namespace ElleLia.VF.Save.Logic
             UnsubscribeRegister(_destroyedObjectsReference, SaveDestroyedObjects, LoadDestroyedObjects);
 
             _saveProjectManager.OnPostGameplayLoad -= questsManager.AfterLoadCallback;
-            _saveProjectManager.OnPostGameplayLoad -= SetPhysicsObjectScale;
+            _saveProjectManager.OnPostGameplayLoad -= ReleaseHeldBodies;
 
             // Unregisters whatever is still tracked, including registrations made by other systems
             // through SubscribeRegister.
@@ -286,7 +286,7 @@ namespace ElleLia.VF.Save.Logic
                     int index = i;
                     var newRegisterGuid = p_parentRegister.CreateRuntimeRegister(
                         _saveProjectManager.SaveElementsDatabase.GuidToRegister[new Guid(
-                            "d1fd362d-c2f2-4d09-a873-d55c55b34f03")]);
+                            SaveObjectManager.SAVE_REGISTER_ID)]);
 
                     p_parentRegister.SubscribeRuntimeRegisterSaveCallback(
                         newRegisterGuid,
@@ -353,28 +353,28 @@ namespace ElleLia.VF.Save.Logic
                 return;
             }
 
-            var tempScaleObj = Container.InstantiatePrefab(prefab);
+            var spawnedObject = Container.InstantiatePrefab(prefab);
 
-            var rb = tempScaleObj.GetComponent<Rigidbody>();
+            var rb = spawnedObject.GetComponent<Rigidbody>();
             if (rb != null)
             {
                 // The body is held kinematic so physics cannot move the object while the rest of
-                // the save loads; SetPhysicsObjectScale releases it after gameplay loading ends.
-                _physicObject.Add(rb);
+                // the save loads; ReleaseHeldBodies releases it after gameplay loading ends.
+                _heldBodies.Add(rb);
                 rb.isKinematic = true;
             }
 
             IObjectContainer container = null;
-            if (tempScaleObj.TryGetComponent<ObjectInstaller>(out var instalerObj))
+            if (spawnedObject.TryGetComponent<ObjectInstaller>(out var installer))
             {
-                container = instalerObj.ObjectContainer;
+                container = installer.ObjectContainer;
             }
 
             // Without an ObjectInstaller the new instance stays in the scene but gets no saved
             // data.
             if (container == null)
             {
-                Debug.LogError("Failed to get container from obj \"" + tempScaleObj.name + "\"");
+                Debug.LogError("Failed to get container from obj \"" + spawnedObject.name + "\"");
                 return;
             }
 
@@ -392,14 +392,14 @@ namespace ElleLia.VF.Save.Logic
         /// Runs after gameplay loading finishes and releases every rigidbody held kinematic during
         /// spawning. The list is then cleared, so later loads leave these bodies alone.
         /// </summary>
-        private void SetPhysicsObjectScale()
+        private void ReleaseHeldBodies()
         {
-            for (var i = 0; i < _physicObject.Count; i++)
+            for (var i = 0; i < _heldBodies.Count; i++)
             {
-                _physicObject[i].isKinematic = false;
+                _heldBodies[i].isKinematic = false;
             }
 
-            _physicObject.Clear();
+            _heldBodies.Clear();
         }
     }
 }
