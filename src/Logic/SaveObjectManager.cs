@@ -58,7 +58,6 @@ namespace ElleLia.VF.Save.Logic
         }
         
         public void DisposeElement()
-
         {
             // Marks the object as destroyed in the scene save rather than unregistering it.
             _saveSceneManager.MarkSaveObjectAsDestroyed(this);
@@ -71,7 +70,6 @@ namespace ElleLia.VF.Save.Logic
         /// managers can always be saved unless it is blocked or marked DontSave.
         /// </summary>
         public bool CanSaveObject()
-
         {
             if (_blockSave || _data.DontSave) return false;
             
@@ -88,7 +86,6 @@ namespace ElleLia.VF.Save.Logic
         /// the object always needs saving.
         /// </summary>
         public bool NeedToSaveObject()
-
         {
             if (_blockSave || _data.DontSave) return false;
             
@@ -102,7 +99,6 @@ namespace ElleLia.VF.Save.Logic
         
         
         public void SaveSceneObjectHandler(ISaveRegisterController p_register)
-
         {
             // Clears the runtime registers left from a previous save, so repeated saves do not
             // pile up entries.
@@ -131,7 +127,6 @@ namespace ElleLia.VF.Save.Logic
         }
         
         public void SaveObject(ISaveRegisterController p_register)
-
         {
             p_register.SetValue(2, SaveContainer(p_register));
             p_register.SetValue(3, SaveManagers(p_register));
@@ -143,7 +138,6 @@ namespace ElleLia.VF.Save.Logic
         /// load side receives an empty register ID.
         /// </summary>
         private Guid SaveContainer(ISaveRegisterController p_register)
-
         {
             var _saveElementsDatabaseSo = _saveProjectManager.SaveElementsDatabase;
             var _container = (ObjectContainer)Container;
@@ -162,7 +156,6 @@ namespace ElleLia.VF.Save.Logic
         }
         
         private Guid[] SaveManagers(ISaveRegisterController p_register)
-
         {
             var _saveElementsDatabaseSo = _saveProjectManager.SaveElementsDatabase;
             var _registerIds = new List<Guid>();
@@ -215,7 +208,6 @@ namespace ElleLia.VF.Save.Logic
         }
         
         private Dictionary<string, Guid> SaveSubObjects(ISaveRegisterController p_parentRegister)
-
         {
             var _subObjectToRegisterGuid = new Dictionary<string, Guid>();
 
@@ -236,7 +228,6 @@ namespace ElleLia.VF.Save.Logic
         
         
         public bool LoadSceneObjectHandler(ILoadRegisterController p_register)
-
         {
             var _objectGuid = p_register.GetValue<string>(1);
             var _saveObjectSceneGuid = _saveSceneManager.GetSaveObjectSceneID(this);
@@ -251,7 +242,6 @@ namespace ElleLia.VF.Save.Logic
         }
         
         public void LoadObject(ILoadRegisterController p_register)
-
         {
             var _containerRegisterGuid = p_register.GetValue<Guid>(2);
             var _managerRegisterGuids = p_register.GetValue<Guid[]>(3);
@@ -276,7 +266,6 @@ namespace ElleLia.VF.Save.Logic
         }
         
         private void LoadContainerHandler(ILoadRegisterController p_register)
-
         {
             var _container = (ObjectContainer)Container;
 
@@ -293,7 +282,6 @@ namespace ElleLia.VF.Save.Logic
         /// that matches loads the data and stops the search.
         /// </summary>
         private void LoadManagerHandler(ILoadRegisterController p_register)
-
         {
             var _saveElementsDatabaseSo = _saveProjectManager.SaveElementsDatabase;
             
@@ -332,7 +320,6 @@ namespace ElleLia.VF.Save.Logic
         }
 
         private void AssignSubObjects()
-
         {
             foreach (var _subObject in _data.SubObjects)
             {
@@ -348,7 +335,6 @@ namespace ElleLia.VF.Save.Logic
         }
         
         private void AssignObjectInstaller(ObjectInstaller p_installer, string p_id)
-
         {
             if (p_installer.ObjectContainer != null)
             {
@@ -366,7 +352,6 @@ namespace ElleLia.VF.Save.Logic
         }
         
         private void AssignSubObjectManager(ObjectContainer p_container, string p_id)
-
         {
             var _saveObjectManager = p_container.GetElement<SaveObjectManager>(false);
             

@@ -43,12 +43,8 @@ namespace ElleLia.VF.Save.Logic
         {
             _saveSceneManager.UnsubscribeRegister(_saveRef, Save, Load);
         }
-        
 
-
-        
         private void Save(ISaveRegisterController p_register)
-
         {
             // Clears runtime registers from the previous save before rebuilding them.
             p_register.RemoveAllRuntimeElements();
@@ -125,7 +121,6 @@ namespace ElleLia.VF.Save.Logic
         }
 
         private void Load(ILoadRegisterController p_register)
-
         {
             var _containerRegisterGuid = p_register.GetValue<Guid>(0);
             var _managerRegisterGuids = p_register.GetValue<Guid[]>(1);
@@ -141,7 +136,6 @@ namespace ElleLia.VF.Save.Logic
         }
         
         private void LoadContainerHandler(ILoadRegisterController p_register)
-
         {
             var _container = (ObjectContainer)Container;
             
@@ -153,7 +147,6 @@ namespace ElleLia.VF.Save.Logic
         /// with that SaveRegisterID loads it.
         /// </summary>
         private void LoadManagerHandler(ILoadRegisterController p_register)
-
         {
             var _saveElementsDatabaseSo = _saveProjectManager.SaveElementsDatabase;
             

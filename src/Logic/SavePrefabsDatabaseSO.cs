@@ -23,7 +23,6 @@ namespace ElleLia.VF.Save.Logic
         }
 
         public void OnAfterDeserialize()
-
         {
             // The map is not serialized. It is rebuilt from _elements after every deserialization.
             // Entries with a null prefab or an empty GUID are left out, and for duplicate GUIDs
@@ -49,7 +48,6 @@ namespace ElleLia.VF.Save.Logic
         /// prefab appears in the list at most once.
         /// </summary>
         public void RegisterObject(GameObject p_gameObject, string p_guid)
-
         {
             var _elementInSet = _elements.FirstOrDefault(x => x.Prefab == p_gameObject);
 
@@ -68,7 +66,6 @@ namespace ElleLia.VF.Save.Logic
             => _guidPrefabMap.GetValueOrDefault(p_guid ?? string.Empty);
 
         private void RemoveFromElements(Element p_index)
-
         {
         }
 
