@@ -26,7 +26,7 @@ namespace ElleLia.VF.Save.Logic
         public SavePlayerManager(IObjectContainer p_container, SaveContainerElementRefSO p_saveRef) 
             : base(p_container)
         {
-            _saveRef = (SaveContainerElementRef)p_saveRef;
+            _saveRef = p_saveRef;
             
             _saveProjectManager = Container.Scene.Project.GetElement<SaveProjectManager>();
             _saveSceneManager = Container.Scene.GetElement<SaveSceneManager>();

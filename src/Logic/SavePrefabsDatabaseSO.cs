@@ -65,7 +65,7 @@ namespace ElleLia.VF.Save.Logic
         public GameObject GetPrefabByID(string p_guid) 
             => _guidPrefabMap.GetValueOrDefault(p_guid ?? string.Empty);
 
-        private void RemoveFromElements(Element p_index)
+        private void RemoveFromElements(Element p_element)
         {
         }
 
@@ -93,7 +93,7 @@ namespace ElleLia.VF.Save.Logic
                 if (Prefab == null)
                     return false;
                 
-                return GUID.ToLower().Contains(_searchString) || ((UnityEngine.Object)Prefab).name.ToLower().Contains(_searchString);
+                return GUID.ToLower().Contains(_searchString) || Prefab.name.ToLower().Contains(_searchString);
             }
         }
     }
